@@ -1,0 +1,33 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using OBSALIX.Launcher.Views;
+
+namespace OBSALIX.Launcher;
+
+/// <summary>
+/// Application root for the launcher; the main window is picked once at startup from
+/// StartInUninstallMode.
+/// </summary>
+public class App : Application
+{
+    /// <summary>When set, App hosts UninstallWindow as the main window instead of the
+    /// regular launcher.</summary>
+    public static bool StartInUninstallMode { get; set; }
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        // Only the classic desktop lifetime gets a main window; any other lifetime starts with
+        // none.
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            // The flag must be set before startup, since changing it later has no effect; the cast
+            // gives both branches a common Window type.
+            desktop.MainWindow = StartInUninstallMode
+                ? (Avalonia.Controls.Window)new UninstallWindow()
+                : new MainWindow();
+        }
+        base.OnFrameworkInitializationCompleted();
+    }
+}
