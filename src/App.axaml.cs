@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using OBSALIX.Launcher.Services;
 using OBSALIX.Launcher.Views;
 
 namespace OBSALIX.Launcher;
@@ -18,10 +19,17 @@ public class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
+        // Only the classic desktop lifetime gets a main window; any other lifetime starts with
+        // none.
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            // The flag must be set before the app starts, since it is read only here; the cast
-            // gives both branches a common Window type.
+            // Set before either window is built, so both speak the player's choice, else the
+            // system's language.
+            string? saved = LauncherPaths.Load().Language;
+            Strings.Current = !string.IsNullOrWhiteSpace(saved) ? saved : Strings.DetectSystemLocale();
+
+            // The flag must be set before startup, since it is read only here and changing it
+            // later has no effect; the cast gives both branches a common Window type.
             desktop.MainWindow = StartInUninstallMode
                 ? (Avalonia.Controls.Window)new UninstallWindow()
                 : new MainWindow();

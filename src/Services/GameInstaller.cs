@@ -626,7 +626,7 @@ public sealed class GameInstaller
 
     // Fixed names used inside InstallRoot.
     private const string LockFileName = ".dalvenex-install.lock";
-    private const string StaleSuffix = ".old-";
+    internal const string StaleSuffix = ".old-";
 
     private async Task ExtractAsync(string zipPath, BuildManifest m, IProgress<InstallProgress> progress, CancellationToken ct)
     {

@@ -74,9 +74,9 @@ public static class LauncherUpdater
             var dir = LauncherPaths.LauncherDir;
             if (!Directory.Exists(dir)) return;
 
-            // The trailing wildcard also catches the timestamped ".old-yyyyMMddHHmmss" names that
-            // Swap uses when ".old" is stuck.
-            foreach (var leftover in Directory.GetFiles(dir, "SkyFireArenaLauncher.exe.old*"))
+            // The names Swap writes: the trailing wildcard also catches the timestamped
+            // ".old-yyyyMMddHHmmss" names it uses when ".old" is stuck.
+            foreach (var leftover in Directory.GetFiles(dir, SelfInstall.ExeName + OldSuffix + "*"))
                 GameInstaller.TryDelete(leftover);
         }
         catch (Exception ex) { LauncherLog.Warn("sweeping previous launcher versions failed: " + ex.Message); }
