@@ -14,7 +14,7 @@ internal static class Program
     public static void Main(string[] args)
     {
         // Hidden relay mode: finishes an uninstall after the launcher that started it has exited.
-        if (args.Length > 0 && args[0] == "--finish-uninstall")
+        if (args.Length > 0 && args[0] == Uninstall.RelayArg)
         {
             // Returns before LauncherLog.Init and the instance lock, so the relay never touches
             // the log or the mutex.

@@ -13,7 +13,7 @@ namespace OBSALIX.Launcher.Services;
 public static class Uninstall
 {
     /// <summary>The relay's own argument, checked by Program.Main before anything else.</summary>
-    private const string RelayArg = "--finish-uninstall";
+    internal const string RelayArg = "--finish-uninstall";
 
     /// <summary>How long the relay waits for the launcher that started it to exit.</summary>
     private static readonly TimeSpan ExitWait = TimeSpan.FromSeconds(30);
@@ -121,15 +121,7 @@ public static class Uninstall
         }
 
         // A user-chosen install root may hold other things: it goes only when left empty.
-        try
-        {
-            if (Directory.Exists(installer.InstallRoot) && !Directory.EnumerateFileSystemEntries(installer.InstallRoot).Any())
-                Directory.Delete(installer.InstallRoot);
-        }
-        catch
-        {
-            // an install root that stays is not a leftover of ours
-        }
+        DeleteIfEmpty(installer.InstallRoot);
 
         progress.Report(new InstallProgress(Strings.T("prog.uninstalling"), 1));
         return targets.Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
@@ -204,16 +196,8 @@ public static class Uninstall
             if (Directory.Exists(dir)) Thread.Sleep(500);
         }
 
-        try
-        {
-            string? brand = Path.GetDirectoryName(dir);
-            if (brand != null && Directory.Exists(brand) && !Directory.EnumerateFileSystemEntries(brand).Any())
-                Directory.Delete(brand);
-        }
-        catch
-        {
-            // a brand folder that stays holds something else
-        }
+        if (Path.GetDirectoryName(dir) is { } brand)
+            DeleteIfEmpty(brand);
 
         Strings.Current = args[3];
         if (!Directory.Exists(dir))
@@ -225,6 +209,23 @@ public static class Uninstall
         {
             try { Process.Start(new ProcessStartInfo { FileName = dir, UseShellExecute = true })?.Dispose(); }
             catch { /* the folder stays listed in the question the user just answered */ }
+        }
+    }
+
+    /// <summary>
+    /// Removes a folder only when nothing is left in it: one that holds anything else is
+    /// not ours to remove.
+    /// </summary>
+    private static void DeleteIfEmpty(string dir)
+    {
+        try
+        {
+            if (Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any())
+                Directory.Delete(dir);
+        }
+        catch
+        {
+            // a folder that stays is not a leftover of ours
         }
     }
 }
