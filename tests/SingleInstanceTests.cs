@@ -11,7 +11,12 @@ public class SingleInstanceTests
         try
         {
             // Another thread stands for a second launcher: the guard is held, it must give up.
-            Assert.False(Task.Run(SingleInstance.TryAcquire).Result);
+            // A thread of its own: a task could be inlined onto this thread, which owns the guard.
+            bool second = true;
+            var other = new Thread(() => second = SingleInstance.TryAcquire());
+            other.Start();
+            other.Join();
+            Assert.False(second);
         }
         finally
         {
