@@ -129,6 +129,8 @@ public partial class UninstallWindow : Window
             return;
         }
 
+        // Cleared so the Close button below works and late progress no longer overwrites the text.
+        _busy = false;
         // The relay could not start, so the launcher folder itself stays behind; e.g. leftovers
         // "a, b" become "a, b, " plus the launcher folder.
         string rest = string.IsNullOrEmpty(_leftoverText)

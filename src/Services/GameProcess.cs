@@ -128,6 +128,8 @@ public static class GameProcess
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
+                    // The instances not yet waited for are disposed too; a second Dispose is harmless.
+                    foreach (var rest in found) rest.Dispose();
                     throw;    // the user cancelled - that is not "the game ignored us"
                 }
                 catch (OperationCanceledException)
