@@ -135,7 +135,7 @@ public sealed class GameInstaller
         var m = await GetJsonAsync<ChannelManifest>(req, ct);
         // The channel pointer is accepted only at schema 2, while build and launcher manifests are
         // accepted only at schema 1.
-        if (m.Schema != 2)
+        if (m.Schema != ChannelManifest.CurrentSchema)
             throw new InstallException("err.schema", m.Schema);
         if (string.IsNullOrWhiteSpace(m.Client))
             throw new InstallException("err.emptyManifest");
@@ -150,7 +150,7 @@ public sealed class GameInstaller
         LauncherLog.Info("fetching build manifest: " + url);
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         var m = await GetJsonAsync<BuildManifest>(req, ct);
-        if (m.Schema != 1)
+        if (m.Schema != BuildManifest.CurrentSchema)
             throw new InstallException("err.schema", m.Schema);
         // A manifest whose version differs from the one requested, ignoring case, is rejected so
         // the wrong build is never installed.
@@ -167,7 +167,7 @@ public sealed class GameInstaller
         LauncherLog.Info("fetching launcher manifest: " + url);
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         var m = await GetJsonAsync<LauncherManifest>(req, ct);
-        if (m.Schema != 1)
+        if (m.Schema != LauncherManifest.CurrentSchema)
             throw new InstallException("err.schema", m.Schema);
         if (!string.Equals(m.Version, version, StringComparison.OrdinalIgnoreCase))
             throw new InstallException("err.versionMismatch", version, m.Version);
