@@ -29,9 +29,9 @@ public class App : Application
             Strings.Current = !string.IsNullOrWhiteSpace(saved) ? saved : Strings.DetectSystemLocale();
 
             // The flag must be set before startup, since it is read only here and changing it
-            // later has no effect; the cast gives both branches a common Window type.
+            // later has no effect.
             desktop.MainWindow = StartInUninstallMode
-                ? (Avalonia.Controls.Window)new UninstallWindow()
+                ? new UninstallWindow()
                 : new MainWindow();
         }
         base.OnFrameworkInitializationCompleted();
