@@ -443,7 +443,7 @@ public sealed class GameInstaller
             if (!resp.IsSuccessStatusCode)
                 throw new InstallException("err.downloadStatus", (int)resp.StatusCode);
             if (have > 0)
-                LauncherLog.Warn($"server ignored Range - downloading from the start");
+                LauncherLog.Warn("server ignored Range - downloading from the start");
             // The byte counter restarts with the file, so progress and the length check below
             // count from 0 again.
             have = 0;
