@@ -24,7 +24,7 @@ public static class LauncherPaths
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
     /// <summary>
-    /// The brand's folder under %LocalAppData% (spec section 3.2) - the default game folder.
+    /// The brand's folder under %LocalAppData% - the default game folder.
     /// Internal: nothing outside the launcher should reach for the folder structure.
     /// </summary>
     internal static string BrandRoot => Path.Combine(LocalAppData, DistProfile.BrandFolder);
