@@ -489,7 +489,7 @@ public sealed class GameInstaller
         if (!Directory.Exists(GameDir)) return null;
 
         // The aside name is the game folder plus ".old-" plus a 14-digit UTC timestamp.
-        // SweepStaleGameDirs matches this same prefix.
+        // StaleGameDirs matches this same prefix.
         string stale = GameDir + StaleSuffix + DateTime.UtcNow.ToString("yyyyMMddHHmmss");
         var wait = TimeSpan.FromMilliseconds(250);
 
@@ -581,20 +581,26 @@ public sealed class GameInstaller
     {
         try
         {
-            string gameDir = LauncherPaths.GameDir(installRoot);
-            string? parent = Path.GetDirectoryName(gameDir);
-            if (parent is null || !Directory.Exists(parent)) return;
-
-            // The pattern matches every folder moved aside by previous runs, whatever its
-            // timestamp.
-            string pattern = Path.GetFileName(gameDir) + StaleSuffix + "*";
-            foreach (string dir in Directory.GetDirectories(parent, pattern))
+            foreach (string dir in StaleGameDirs(installRoot))
                 TryDeleteDir(dir);
         }
         catch (Exception ex)
         {
             LauncherLog.Warn("sweeping aside-moved folders failed: " + ex.Message);
         }
+    }
+
+    /// <summary>
+    /// The folders <see cref="MoveGameDirAsideAsync"/> moved aside under
+    /// <paramref name="installRoot"/>, whatever their timestamp: what the sweep and the
+    /// uninstall both look for.
+    /// </summary>
+    internal static string[] StaleGameDirs(string installRoot)
+    {
+        string gameDir = LauncherPaths.GameDir(installRoot);
+        string? parent = Path.GetDirectoryName(gameDir);
+        if (parent is null || !Directory.Exists(parent)) return [];
+        return Directory.GetDirectories(parent, Path.GetFileName(gameDir) + StaleSuffix + "*");
     }
 
     /// <summary>
@@ -626,7 +632,7 @@ public sealed class GameInstaller
 
     // Fixed names used inside InstallRoot.
     private const string LockFileName = ".dalvenex-install.lock";
-    internal const string StaleSuffix = ".old-";
+    private const string StaleSuffix = ".old-";
 
     private async Task ExtractAsync(string zipPath, BuildManifest m, IProgress<InstallProgress> progress, CancellationToken ct)
     {

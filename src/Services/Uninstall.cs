@@ -76,8 +76,7 @@ public static class Uninstall
             targets.Add(installer.GameDir);
             GameInstaller.TryDeleteDir(installer.GameDir);
             GameInstaller.SweepStaleGameDirs(installer.InstallRoot);
-            targets.AddRange(Directory.GetDirectories(installer.InstallRoot,
-                Path.GetFileName(installer.GameDir) + GameInstaller.StaleSuffix + "*"));
+            targets.AddRange(GameInstaller.StaleGameDirs(installer.InstallRoot));
             string state = LauncherPaths.StateFile(installer.InstallRoot);
             targets.Add(state);
             GameInstaller.TryDelete(state);
